@@ -241,6 +241,7 @@ namespace ObreTia
                 // request unquoted, so it must be a plain integer or the device receives malformed
                 // JSON.
                 StartRecords = LastDateTime;
+                RecordsCount = 0;
                 string url = "http://" + IpAddress + ":" + Port.ToString() + "/ISAPI/AccessControl/AcsEvent?format=json";
                 WebClient client = new WebClient();
                 client.Credentials = new NetworkCredential(UserName, Password);
@@ -279,8 +280,6 @@ namespace ObreTia
                                         l.deviceNo.ToString().PadLeft(3, '0') + " " +           //Cihaz Numarası
                                         l.cardReaderNo.ToString().PadLeft(3, '0');
                             WriteLog(RecFile, LINE);
-                            // The running count is kept on the instance, so a second call on the
-                            // same object adds to the earlier total.
                             RecordsCount++;
                         }
                         // The cursor advances on every event, including ones whose minor type is
