@@ -70,6 +70,7 @@ namespace ObreTia
                             string str0 = "Kullanıcı hesabı kilitli, Bekleme süresi: " + DeviceInfo.dwSurplusLockTime;
                             return "1;" + str0;
                         }
+                        return "1;Kullanıcı hesabı kilitli.";
                     }
                     else
                     {
@@ -105,8 +106,8 @@ namespace ObreTia
 
                 uint dwSize = struCardRecordSearchCond.dwSize;
 
-                // The condition block is passed to the SDK as unmanaged memory. Here it is freed
-                // only when StartRemoteConfig fails.
+                // The condition block is passed to the SDK as unmanaged memory. It is freed once
+                // the remote configuration has stopped, or when StartRemoteConfig fails.
                 IntPtr ptrStruCond = Marshal.AllocHGlobal((Int32)dwSize);
                 Marshal.StructureToPtr(struCardRecordSearchCond, ptrStruCond, false);
 
@@ -191,6 +192,7 @@ namespace ObreTia
                             // On the failure and unknown-state branches, the method returns
                             // without logging out or calling Cleanup.
                             GetACSEvent.CHCNetSDK.NET_DVR_StopRemoteConfig(lHandle);
+                            Marshal.FreeHGlobal(ptrStruCond);
                             CloseFlag = false;
                             return "1;NET_SDK_GET_NEXT_STATUS_FAILED" + GetACSEvent.CHCNetSDK.NET_DVR_GetLastError();
                         case GetACSEvent.CHCNetSDK.NET_SDK_GET_NEXT_STATUS_FINISH:
@@ -200,9 +202,11 @@ namespace ObreTia
                         default:
                             CloseFlag = false;
                             GetACSEvent.CHCNetSDK.NET_DVR_StopRemoteConfig(lHandle);
+                            Marshal.FreeHGlobal(ptrStruCond);
                             return "1;NET_SDK_GET_NEXT_STATUS_UNKOWN" + GetACSEvent.CHCNetSDK.NET_DVR_GetLastError();
                     }
                 }
+                Marshal.FreeHGlobal(ptrStruCond);
                 if (UserId >= 0)
                 {
                     GetACSEvent.CHCNetSDK.NET_DVR_Logout_V30(UserId);

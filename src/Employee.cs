@@ -83,8 +83,8 @@ namespace ObreTia
                         using (StreamWriter sw = new StreamWriter(XMLFileName, true, System.Text.Encoding.UTF8))
                         {
                             sw.WriteLine("<ROW SELECTED=\"False\" EMPLOYEENO=\"" + per.employeeNo + "\" " +
-                                "NAME=\"" + per.name + "\" " +
-                                "PASSWORD=\"" + per.password + "\" " +
+                                "NAME=\"" + System.Security.SecurityElement.Escape(per.name) + "\" " +
+                                "PASSWORD=\"" + System.Security.SecurityElement.Escape(per.password) + "\" " +
                                 "CARDNO=\"" + CardNo + "\" " +
                                 "COMPSTATUS=\"\" />");
                         }
@@ -284,6 +284,7 @@ namespace ObreTia
                             strErr = string.Format("Kullanıcı hesabı kilitli, Bekleme süresi: {0}", m_strDevInfo.dwSurplusLockTime);
                             return "1;" + strErr;
                         }
+                        return "1;Kullanıcı hesabı kilitli.";
                     }
                     else
                     {
@@ -344,6 +345,8 @@ namespace ObreTia
                 if (lFindHandle < 0)
                 {
                     Marshal.FreeHGlobal(ptrCardCond);
+                    Marshal.FreeHGlobal(ptrCard);
+                    Marshal.FreeHGlobal(ptrSendData);
                     return "1;NET_DVR_GET_CARD error: " + CHCNetSDK.NET_DVR_GetLastError().ToString();
                 }
                 int dwState = 1000;
@@ -385,7 +388,7 @@ namespace ObreTia
                         using (StreamWriter sw = new StreamWriter(XMLFileName, true, System.Text.Encoding.UTF8))
                         {
                             sw.WriteLine("<ROW SELECTED=\"False\" EMPLOYEENO=\"" + struCardRecord.dwEmployeeNo + "\" " +
-                                "NAME=\"" + System.Text.Encoding.Default.GetString(struCardRecord.byName).TrimEnd('\0') + "\" " +
+                                "NAME=\"" + System.Security.SecurityElement.Escape(System.Text.Encoding.Default.GetString(struCardRecord.byName).TrimEnd('\0')) + "\" " +
                                 "PASSWORD=\"" + "\" " +
                                 "CARDNO=\"" + System.Text.Encoding.Default.GetString(struCardRecord.byCardNo).TrimEnd('\0') + "\" " +
                                 "COMPSTATUS=\"" + "\" />");
@@ -415,6 +418,7 @@ namespace ObreTia
                 }
                 CHCNetSDK.NET_DVR_StopRemoteConfig(lFindHandle);
                 lFindHandle = -1;
+                CHCNetSDK.NET_DVR_Logout_V30(userId);
 
                 Marshal.FreeHGlobal(ptrSendData);
                 Marshal.FreeHGlobal(ptrCard);
@@ -469,6 +473,7 @@ namespace ObreTia
                             strErr = string.Format("Kullanıcı hesabı kilitli, Bekleme süresi: {0}", m_strDevInfo.dwSurplusLockTime);
                             return "1;" + strErr;
                         }
+                        return "1;Kullanıcı hesabı kilitli.";
                     }
                     else
                     {
@@ -519,6 +524,8 @@ namespace ObreTia
                 if (lFindHandle < 0)
                 {
                     Marshal.FreeHGlobal(ptrCardCond);
+                    Marshal.FreeHGlobal(ptrSendData);
+                    Marshal.FreeHGlobal(ptrStatus);
                     return "1;NET_DVR_DEL_CARD error:" + CHCNetSDK.NET_DVR_GetLastError().ToString();
                 }
 
@@ -545,7 +552,7 @@ namespace ObreTia
                     }
                     else if (dwState == (int)CHCNetSDK.NET_SDK_GET_NEXT_STATUS_FINISH)
                     {
-                        retVal = "0;NET_DVR_DEL_CARD finish";
+                        retVal = retVal.StartsWith("1;") ? retVal : "0;NET_DVR_DEL_CARD finish";
                         break;
                     }
                     else if (dwState == 1004)
@@ -561,6 +568,7 @@ namespace ObreTia
                 }
                 CHCNetSDK.NET_DVR_StopRemoteConfig(lFindHandle);
                 lFindHandle = -1;
+                CHCNetSDK.NET_DVR_Logout_V30(userId);
 
                 Marshal.FreeHGlobal(ptrSendData);
                 Marshal.FreeHGlobal(ptrStatus);
@@ -617,6 +625,7 @@ namespace ObreTia
                             strErr = string.Format("Kullanıcı hesabı kilitli, Bekleme süresi: {0}", m_strDevInfo.dwSurplusLockTime);
                             return "1;" + strErr;
                         }
+                        return "1;Kullanıcı hesabı kilitli.";
                     }
                     else
                     {
@@ -715,7 +724,7 @@ namespace ObreTia
                     {
                         if (struCardStatus.dwErrorCode != 0)
                         {
-                            retVal = "0;NET_DVR_SET_CARD success but error Code:" + struCardStatus.dwErrorCode.ToString();
+                            retVal = "1;NET_DVR_SET_CARD success but error Code:" + struCardStatus.dwErrorCode.ToString();
                         }
                         else
                         {
@@ -724,7 +733,7 @@ namespace ObreTia
                     }
                     else if (dwState == (int)CHCNetSDK.NET_SDK_GET_NEXT_STATUS_FINISH)
                     {
-                        retVal = "0;NET_DVR_SET_CARD finish";
+                        retVal = retVal.StartsWith("1;") ? retVal : "0;NET_DVR_SET_CARD finish";
                         break;
                     }
                     else if (dwState == 1004)
@@ -740,6 +749,7 @@ namespace ObreTia
                 }
                 CHCNetSDK.NET_DVR_StopRemoteConfig(lFindHandle);
                 lFindHandle = -1;
+                CHCNetSDK.NET_DVR_Logout_V30(userId);
 
                 Marshal.FreeHGlobal(ptrCard);
                 Marshal.FreeHGlobal(ptrStatus);

@@ -35,7 +35,8 @@ namespace GetACSEvent
         public const int NET_SDK_GET_NEXT_STATUS_FAILED = 1003;
 
         // Last errors: a wrong user name or password, no answer from the terminal, and (this
-        // replacement's own code) an unknown user id, handle or command, or no such card.
+        // replacement's own code) an unknown user id, handle or command, no such card, or a card
+        // that the terminal refuses.
         const uint ERR_PASSWORD = 1;
         const uint ERR_CONNECT = 7;
         const uint ERR_PARAMETER = 17;
@@ -401,9 +402,9 @@ namespace GetACSEvent
                 Send(config.Client, HttpMethod.Put, "CardInfo/SetUp", new JObject { ["CardInfo"] = stored });
                 return NET_SDK_GET_NEXT_STATUS_SUCCESS;
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                lastError = ERR_CONNECT;
+                lastError = (e as HttpRequestException)?.StatusCode == null ? ERR_CONNECT : ERR_PARAMETER;
                 return NET_SDK_GET_NEXT_STATUS_FAILED;
             }
         }

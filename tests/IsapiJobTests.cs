@@ -50,12 +50,12 @@ namespace ObreTia.Tests
         public void GetAllPerList_WritesRowPerUserWithFirstCard()
         {
             using TestTerminal terminal = new TestTerminal(
-                users: new[] { new { employeeNo = "1001", name = "Ayşe", password = "1234" }, new { employeeNo = "1002", name = "Mehmet", password = "" } },
+                users: new[] { new { employeeNo = "1001", name = "Ayşe \"Ayşo\"", password = "12&34" }, new { employeeNo = "1002", name = "Mehmet & Oğlu", password = "" } },
                 cards: new[] { new { employeeNo = "1001", cardNo = "3842117605" }, new { employeeNo = "1001", cardNo = "3842117606" } });
             string xmlFile = terminal.PathOf("persons.xml");
 
             Assert.Equal("0;Ok", new Employee().GetAllPerList(Host, (uint)terminal.Port, User, Password, xmlFile));
-            Assert.Equal(new[] { "1001|Ayşe|1234|3842117605", "1002|Mehmet||" }, TestTerminal.Rows(xmlFile));
+            Assert.Equal(new[] { "1001|Ayşe \"Ayşo\"|12&34|3842117605", "1002|Mehmet & Oğlu||" }, TestTerminal.Rows(xmlFile));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using GetACSEvent;
 using Xunit;
 
 namespace ObreTia.Tests
@@ -56,12 +57,14 @@ namespace ObreTia.Tests
             {
                 new { employeeNo = "1001", cardNo = "3842117605", name = "Ayşe" },
                 new { employeeNo = "1001", cardNo = "3842117606", name = "Ayşe" },
-                new { employeeNo = "1002", cardNo = "1209938471", name = "Mehmet" }
+                new { employeeNo = "1002", cardNo = "1209938471", name = "Mehmet & Oğlu" }
             });
             string xmlFile = terminal.PathOf("cards.xml");
+            int login = NextLogin(terminal);
 
             Assert.Equal("0;OK", new Employee().GetAllPerListDLL(Host, (ushort)terminal.Port, User, Password, xmlFile));
-            Assert.Equal(new[] { "1001|Ayşe||3842117605", "1001|Ayşe||3842117606", "1002|Mehmet||1209938471" }, TestTerminal.Rows(xmlFile));
+            Assert.False(CHCNetSDK.NET_DVR_Logout_V30(login));
+            Assert.Equal(new[] { "1001|Ayşe||3842117605", "1001|Ayşe||3842117606", "1002|Mehmet & Oğlu||1209938471" }, TestTerminal.Rows(xmlFile));
         }
 
         [Fact]
@@ -70,8 +73,12 @@ namespace ObreTia.Tests
             using TestTerminal terminal = new TestTerminal();
             string xmlFile = terminal.PathOf("cards.xml");
             Employee employee = new Employee();
+            int login = NextLogin(terminal);
 
             Assert.Equal("0;NET_DVR_SET_CARD finish", employee.AppendEmployeeDLL(Host, (ushort)terminal.Port, User, Password, "Zeynep Kaya", "4444333322"));
+            Assert.False(CHCNetSDK.NET_DVR_Logout_V30(login));
+            // The terminal refuses a card without a number: the failure outlasts the finish that follows it.
+            Assert.Equal("1;NET_DVR_SET_CARD fail error: 17", employee.AppendEmployeeDLL(Host, (ushort)terminal.Port, User, Password, "Zeynep Kaya", ""));
             employee.GetAllPerListDLL(Host, (ushort)terminal.Port, User, Password, xmlFile);
             Assert.Equal(new[] { "0|Zeynep Kaya||4444333322" }, TestTerminal.Rows(xmlFile));
         }
@@ -86,8 +93,11 @@ namespace ObreTia.Tests
             });
             string xmlFile = terminal.PathOf("cards.xml");
             Employee employee = new Employee();
+            int login = NextLogin(terminal);
 
             Assert.Equal("0;NET_DVR_DEL_CARD finish", employee.DeleteEmployeeDLL(Host, (ushort)terminal.Port, User, Password, "111"));
+            Assert.False(CHCNetSDK.NET_DVR_Logout_V30(login));
+            Assert.Equal("1;NET_DVR_DEL_CARD fail error: 17", employee.DeleteEmployeeDLL(Host, (ushort)terminal.Port, User, Password, "999"));
             employee.GetAllPerListDLL(Host, (ushort)terminal.Port, User, Password, xmlFile);
             Assert.Equal(new[] { "1002|Mehmet||222" }, TestTerminal.Rows(xmlFile));
         }
@@ -100,6 +110,16 @@ namespace ObreTia.Tests
 
             Assert.Equal("1;Kullanıcı adı veya şifre hatalı.", employee.GetAllPerListDLL(Host, (ushort)terminal.Port, User, "wrong", terminal.PathOf("cards.xml")));
             Assert.Equal("1;Terminal ile bağlantı kurulamadı.", employee.GetAllPerListDLL(Host, (ushort)TestTerminal.FreePort(), User, Password, terminal.PathOf("cards.xml")));
+        }
+
+        // The id of the next login: the SDK replacement numbers its logins in turn. A job that logs out leaves none under it.
+        static int NextLogin(TestTerminal terminal)
+        {
+            CHCNetSDK.NET_DVR_USER_LOGIN_INFO loginInfo = new CHCNetSDK.NET_DVR_USER_LOGIN_INFO { sDeviceAddress = Host, wPort = (ushort)terminal.Port, sUserName = User, sPassword = Password };
+            CHCNetSDK.NET_DVR_DEVICEINFO_V40 deviceInfo = new CHCNetSDK.NET_DVR_DEVICEINFO_V40();
+            int userId = CHCNetSDK.NET_DVR_Login_V40(ref loginInfo, ref deviceInfo);
+            CHCNetSDK.NET_DVR_Logout_V30(userId);
+            return userId + 1;
         }
     }
 }

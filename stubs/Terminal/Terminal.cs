@@ -192,6 +192,10 @@ namespace StandIn
                     return Status(1, "OK", "ok");
                 case "PUT /ISAPI/AccessControl/CardInfo/SetUp":
                     Card card = Read<Card>(body, "CardInfo");
+                    if (card.cardNo == "")
+                    {
+                        throw new ArgumentException("cardNo is empty");
+                    }
                     if (card.deleteCard == true)
                     {
                         data.CardInfo.RemoveAll(c => c.cardNo == card.cardNo);
