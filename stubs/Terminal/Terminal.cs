@@ -124,7 +124,14 @@ namespace StandIn
                 {
                     return;
                 }
-                Handle(context);
+                try
+                {
+                    Handle(context);
+                }
+                catch (Exception)
+                {
+                    // The client hung up, or the terminal stopped, while the reply was written: only this request ends.
+                }
             }
         }
 
