@@ -249,7 +249,7 @@ namespace ObreTia
                 string url = "http://" + IpAddress + ":" + Port.ToString() + "/ISAPI/AccessControl/AcsEvent?format=json";
                 WebClient client = new WebClient();
                 client.Credentials = new NetworkCredential(UserName, Password);
-                string response = "{\r\n" +
+                string request = "{\r\n" +
                                 "\t\"AcsEventCond\": {\r\n" +
                                 "\t\t\"searchID\":\"GalreNia\",\r\n" +
                                 "\t\t\"searchResultPosition\": 0,\r\n" +
@@ -260,7 +260,7 @@ namespace ObreTia
                                 "        \"endSerialNo\": 3000000000\r\n" +
                                 "\t\t}\r\n" +
                                 "\t\t}";
-                string resp = client.UploadString(url, response);
+                string resp = client.UploadString(url, request);
                 var records = JsonConvert.DeserializeObject<AccessRecord>(resp);
                 Int32 SerialNo = 0;
                 // Pages through the device log 30 events at a time by serial number; the loop ends
@@ -295,7 +295,7 @@ namespace ObreTia
                     // becomes "1043".
                     SerialNo++;
                     StartRecords = SerialNo.ToString();
-                    response = "{\r\n" +
+                    request = "{\r\n" +
                                     "\t\"AcsEventCond\": {\r\n" +
                                     "\t\t\"searchID\":\"GalreNia\",\r\n" +
                                     "\t\t\"searchResultPosition\": 0,\r\n" +
@@ -307,7 +307,7 @@ namespace ObreTia
                                     "\t\t}\r\n" +
                                     "\t\t}";
 
-                    records = JsonConvert.DeserializeObject<AccessRecord>(client.UploadString(url, response));
+                    records = JsonConvert.DeserializeObject<AccessRecord>(client.UploadString(url, request));
                 }
             }
             catch (Exception e)

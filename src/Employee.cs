@@ -38,8 +38,8 @@ namespace ObreTia
 <ROWDATA>");
                 }
 
-                WebClient cLient = new WebClient();
-                cLient.Credentials = new NetworkCredential(UserName, Password);
+                WebClient client = new WebClient();
+                client.Credentials = new NetworkCredential(UserName, Password);
                 string url = @"http://" + IpAddress + ":" + Port.ToString() + @"/ISAPI/AccessControl/UserInfo/Search?format=json";
                 string data = @"{
 ""UserInfoSearchCond"": {
@@ -50,7 +50,7 @@ namespace ObreTia
 }";
 
 
-                string rData = cLient.UploadString(url, data);
+                string rData = client.UploadString(url, data);
                 EmployeesList employeesList = JsonConvert.DeserializeObject<EmployeesList>(rData);
 
                 bool isMatches = true;
@@ -71,7 +71,7 @@ namespace ObreTia
 }]}}";
 
 
-                        rData = cLient.UploadString(cardUrl, cardData);
+                        rData = client.UploadString(cardUrl, cardData);
                         CardSearch cardSearch = JsonConvert.DeserializeObject<CardSearch>(rData);
                         string CardNo = "";
                         if (cardSearch.CardInfoSearch.totalMatches > 0)
@@ -102,7 +102,7 @@ namespace ObreTia
 }";
 
 
-                        rData = cLient.UploadString(url, data);
+                        rData = client.UploadString(url, data);
                         employeesList = JsonConvert.DeserializeObject<EmployeesList>(rData);
                         isMatches = true;
                     }
@@ -130,8 +130,8 @@ namespace ObreTia
 
             try
             {
-                WebClient cLient = new WebClient();
-                cLient.Credentials = new NetworkCredential(UserName, Password);
+                WebClient client = new WebClient();
+                client.Credentials = new NetworkCredential(UserName, Password);
                 string url = @"http://" + IpAddress + ":" + Port.ToString() + @"/ISAPI/AccessControl/UserInfo/Delete?format=json";
                 string data = @"{
 ""UserInfoDelCond"": {
@@ -142,7 +142,7 @@ namespace ObreTia
 
 
 
-                string rData = cLient.UploadString(url, "PUT", data);
+                string rData = client.UploadString(url, "PUT", data);
                 Root rm = JsonConvert.DeserializeObject<Root>(rData);
 
                 return     "0;" + rm.subStatusCode;
@@ -158,8 +158,8 @@ namespace ObreTia
 
             try
             {
-                WebClient cLient = new WebClient();
-                cLient.Credentials = new NetworkCredential(UserName, Password);
+                WebClient client = new WebClient();
+                client.Credentials = new NetworkCredential(UserName, Password);
                 string url = @"http://" + IpAddress + ":" + Port.ToString() + @"/ISAPI/AccessControl/UserInfo/SetUp?format=json";
                 string data = @"{
 ""UserInfo"": {
@@ -181,7 +181,7 @@ namespace ObreTia
 }]}}";
 
 
-                string rData = cLient.UploadString(url, "PUT", data);
+                string rData = client.UploadString(url, "PUT", data);
                 Root rm = JsonConvert.DeserializeObject<Root>(rData);
 
                 if (string.IsNullOrEmpty(CardNo))
@@ -197,7 +197,7 @@ namespace ObreTia
 ""employeeNo"": " + JsonString(EmployeeNo) + @"
 }]}}";
 
-                    rData = cLient.UploadString(url, "POST", data);
+                    rData = client.UploadString(url, "POST", data);
                     Modules.CardInfoSearchMod.Root cardInfo = JsonConvert.DeserializeObject<Modules.CardInfoSearchMod.Root>(rData);
                     if (cardInfo.CardInfoSearch.totalMatches > 0)
                     {
@@ -210,7 +210,7 @@ namespace ObreTia
 
                         url = @"http://" + IpAddress + ":" + Port.ToString() + @"/ISAPI/AccessControl/CardInfo/SetUp?format=json";
 
-                     rData = cLient.UploadString(url, "PUT", data);
+                     rData = client.UploadString(url, "PUT", data);
                         rm = JsonConvert.DeserializeObject<Root>(rData);
                     }
                 }
@@ -226,7 +226,7 @@ namespace ObreTia
 
                     url = @"http://" + IpAddress + ":" + Port.ToString() + @"/ISAPI/AccessControl/CardInfo/SetUp?format=json";
 
-                    rData = cLient.UploadString(url, "PUT", data);
+                    rData = client.UploadString(url, "PUT", data);
                     rm = JsonConvert.DeserializeObject<Root>(rData);
 
                 }
