@@ -249,8 +249,8 @@ namespace ObreTia
                 CHCNetSDK.NET_DVR_Init();
 
 
-                CHCNetSDK.NET_DVR_USER_LOGIN_INFO m_strLoginInfo = new CHCNetSDK.NET_DVR_USER_LOGIN_INFO(); ;
-                CHCNetSDK.NET_DVR_DEVICEINFO_V40 m_strDevInfo = new CHCNetSDK.NET_DVR_DEVICEINFO_V40(); ;
+                CHCNetSDK.NET_DVR_USER_LOGIN_INFO m_strLoginInfo = new CHCNetSDK.NET_DVR_USER_LOGIN_INFO();
+                CHCNetSDK.NET_DVR_DEVICEINFO_V40 m_strDevInfo = new CHCNetSDK.NET_DVR_DEVICEINFO_V40();
                 m_strDevInfo.struDeviceV30.sSerialNumber = new byte[CHCNetSDK.SERIALNO_LEN];
                 m_strLoginInfo.sDeviceAddress = IpAddress;
                 m_strLoginInfo.sUserName = UserName;
@@ -341,7 +341,7 @@ namespace ObreTia
 
 
 
-                lFindHandle = CHCNetSDK.NET_DVR_StartRemoteConfig(userId, (int)CHCNetSDK.NET_DVR_GET_CARD, ptrCardCond, (int)struCardCond.dwSize, null, IntPtr.Zero);
+                lFindHandle = CHCNetSDK.NET_DVR_StartRemoteConfig(userId, CHCNetSDK.NET_DVR_GET_CARD, ptrCardCond, (int)struCardCond.dwSize, null, IntPtr.Zero);
                 if (lFindHandle < 0)
                 {
                     Marshal.FreeHGlobal(ptrCardCond);
@@ -374,16 +374,16 @@ namespace ObreTia
                     dwState = CHCNetSDK.NET_DVR_SendWithRecvRemoteConfig(lFindHandle, ptrSendData, struCardSendData.dwSize, ptrCard, struCardRecord.dwSize, ref dwOutBuffSize);
                     struCardRecord = (CHCNetSDK.NET_DVR_CARD_RECORD)Marshal.PtrToStructure(ptrCard, typeof(CHCNetSDK.NET_DVR_CARD_RECORD));
 
-                    if (dwState == (int)CHCNetSDK.NET_SDK_GET_NEXT_STATUS_NEED_WAIT)
+                    if (dwState == CHCNetSDK.NET_SDK_GET_NEXT_STATUS_NEED_WAIT)
                     {
                         System.Threading.Thread.Sleep(10);
                         continue;
                     }
-                    else if (dwState == 1003)
+                    else if (dwState == CHCNetSDK.NET_SDK_GET_NEXT_STATUS_FAILED)
                     {
                         continue;
                     }
-                    else if (dwState == (int)CHCNetSDK.NET_SDK_GET_NEXT_STATUS_SUCCESS)
+                    else if (dwState == CHCNetSDK.NET_SDK_GET_NEXT_STATUS_SUCCESS)
                     {
                         using (StreamWriter sw = new StreamWriter(XMLFileName, true, System.Text.Encoding.UTF8))
                         {
@@ -395,7 +395,7 @@ namespace ObreTia
 
                         }
                     }
-                    else if (dwState == (int)CHCNetSDK.NET_SDK_GET_NEXT_STATUS_FINISH)
+                    else if (dwState == CHCNetSDK.NET_SDK_GET_NEXT_STATUS_FINISH)
                     {
                         break;
                     }
@@ -439,9 +439,9 @@ namespace ObreTia
             try
             {
                 CHCNetSDK.NET_DVR_Init();
-                 CHCNetSDK.NET_DVR_USER_LOGIN_INFO m_strLoginInfo = new CHCNetSDK.NET_DVR_USER_LOGIN_INFO(); ;
+                 CHCNetSDK.NET_DVR_USER_LOGIN_INFO m_strLoginInfo = new CHCNetSDK.NET_DVR_USER_LOGIN_INFO();
               
-                CHCNetSDK.NET_DVR_DEVICEINFO_V40 m_strDevInfo = new CHCNetSDK.NET_DVR_DEVICEINFO_V40(); ;
+                CHCNetSDK.NET_DVR_DEVICEINFO_V40 m_strDevInfo = new CHCNetSDK.NET_DVR_DEVICEINFO_V40();
                 m_strDevInfo.struDeviceV30.sSerialNumber = new byte[CHCNetSDK.SERIALNO_LEN];
                 m_strLoginInfo.sDeviceAddress = IpAddress;
                m_strLoginInfo.sUserName = UserName;
@@ -520,7 +520,7 @@ namespace ObreTia
                 Marshal.StructureToPtr(struCardStatus, ptrStatus, false);
 
 
-                lFindHandle = CHCNetSDK.NET_DVR_StartRemoteConfig(userId, (int)CHCNetSDK.NET_DVR_DEL_CARD, ptrCardCond, (int)struCardCond.dwSize, null, IntPtr.Zero);
+                lFindHandle = CHCNetSDK.NET_DVR_StartRemoteConfig(userId, CHCNetSDK.NET_DVR_DEL_CARD, ptrCardCond, (int)struCardCond.dwSize, null, IntPtr.Zero);
                 if (lFindHandle < 0)
                 {
                     Marshal.FreeHGlobal(ptrCardCond);
@@ -536,21 +536,21 @@ namespace ObreTia
                 {
                     dwState = CHCNetSDK.NET_DVR_SendWithRecvRemoteConfig(lFindHandle, ptrSendData, struCardSendData.dwSize, ptrStatus, struCardStatus.dwSize, ref dwOutBuffSize);
 
-                    if (dwState == (int)CHCNetSDK.NET_SDK_GET_NEXT_STATUS_NEED_WAIT)
+                    if (dwState == CHCNetSDK.NET_SDK_GET_NEXT_STATUS_NEED_WAIT)
                     {
                         System.Threading.Thread.Sleep(10);
                         continue;
                     }
-                    else if (dwState == 1003)
+                    else if (dwState == CHCNetSDK.NET_SDK_GET_NEXT_STATUS_FAILED)
                     {
                         retVal = "1;NET_DVR_DEL_CARD fail error: " + CHCNetSDK.NET_DVR_GetLastError().ToString();
                         continue;
                     }
-                    else if (dwState == (int)CHCNetSDK.NET_SDK_GET_NEXT_STATUS_SUCCESS)
+                    else if (dwState == CHCNetSDK.NET_SDK_GET_NEXT_STATUS_SUCCESS)
                     {
                         retVal = "0;NET_DVR_DEL_CARD success";
                     }
-                    else if (dwState == (int)CHCNetSDK.NET_SDK_GET_NEXT_STATUS_FINISH)
+                    else if (dwState == CHCNetSDK.NET_SDK_GET_NEXT_STATUS_FINISH)
                     {
                         retVal = retVal.StartsWith("1;") ? retVal : "0;NET_DVR_DEL_CARD finish";
                         break;
@@ -591,8 +591,8 @@ namespace ObreTia
                 CHCNetSDK.NET_DVR_Init();
 
 
-                CHCNetSDK.NET_DVR_USER_LOGIN_INFO m_strLoginInfo = new CHCNetSDK.NET_DVR_USER_LOGIN_INFO(); ;
-                CHCNetSDK.NET_DVR_DEVICEINFO_V40 m_strDevInfo = new CHCNetSDK.NET_DVR_DEVICEINFO_V40(); ;
+                CHCNetSDK.NET_DVR_USER_LOGIN_INFO m_strLoginInfo = new CHCNetSDK.NET_DVR_USER_LOGIN_INFO();
+                CHCNetSDK.NET_DVR_DEVICEINFO_V40 m_strDevInfo = new CHCNetSDK.NET_DVR_DEVICEINFO_V40();
                 m_strDevInfo.struDeviceV30.sSerialNumber = new byte[CHCNetSDK.SERIALNO_LEN];
                 m_strLoginInfo.sDeviceAddress = IpAddress;
                 m_strLoginInfo.sUserName = UserName;
@@ -648,7 +648,7 @@ namespace ObreTia
                 IntPtr ptrCardCond = Marshal.AllocHGlobal((int)struCardCond.dwSize);
                 Marshal.StructureToPtr(struCardCond, ptrCardCond, false);
 
-                lFindHandle = CHCNetSDK.NET_DVR_StartRemoteConfig(userId, (int)CHCNetSDK.NET_DVR_SET_CARD, ptrCardCond, (int)struCardCond.dwSize, null, IntPtr.Zero);
+                lFindHandle = CHCNetSDK.NET_DVR_StartRemoteConfig(userId, CHCNetSDK.NET_DVR_SET_CARD, ptrCardCond, (int)struCardCond.dwSize, null, IntPtr.Zero);
                 if (lFindHandle < 0)
                 {
                     Marshal.FreeHGlobal(ptrCardCond);
@@ -710,17 +710,17 @@ namespace ObreTia
                     dwState = CHCNetSDK.NET_DVR_SendWithRecvRemoteConfig(lFindHandle, ptrCard, struCardRecord.dwSize, ptrStatus, struCardStatus.dwSize, ref dwOutBuffSize);
                     struCardStatus = (CHCNetSDK.NET_DVR_CARD_STATUS)Marshal.PtrToStructure(ptrStatus, typeof(CHCNetSDK.NET_DVR_CARD_STATUS));
 
-                    if (dwState == (int)CHCNetSDK.NET_SDK_GET_NEXT_STATUS_NEED_WAIT)
+                    if (dwState == CHCNetSDK.NET_SDK_GET_NEXT_STATUS_NEED_WAIT)
                     {
                         System.Threading.Thread.Sleep(10);
                         continue;
                     }
-                    else if (dwState == 1003)
+                    else if (dwState == CHCNetSDK.NET_SDK_GET_NEXT_STATUS_FAILED)
                     {
                         retVal = "1;NET_DVR_SET_CARD fail error: " + CHCNetSDK.NET_DVR_GetLastError().ToString();
                         continue;
                     }
-                    else if (dwState == (int)CHCNetSDK.NET_SDK_GET_NEXT_STATUS_SUCCESS)
+                    else if (dwState == CHCNetSDK.NET_SDK_GET_NEXT_STATUS_SUCCESS)
                     {
                         if (struCardStatus.dwErrorCode != 0)
                         {
@@ -731,7 +731,7 @@ namespace ObreTia
                             retVal = "0;NET_DVR_SET_CARD success";
                         }
                     }
-                    else if (dwState == (int)CHCNetSDK.NET_SDK_GET_NEXT_STATUS_FINISH)
+                    else if (dwState == CHCNetSDK.NET_SDK_GET_NEXT_STATUS_FINISH)
                     {
                         retVal = retVal.StartsWith("1;") ? retVal : "0;NET_DVR_SET_CARD finish";
                         break;
