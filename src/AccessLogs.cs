@@ -54,8 +54,7 @@ namespace ObreTia
                         //Login failed, input userName or password error
                         if (1 == DeviceInfo.bySupportLock)
                         {
-                            string str0 = "Kullanıcı adı veya şifre hatalı. Kalan deneme: " + DeviceInfo.byRetryLoginTime;
-                            return "1;" + str0;
+                            return "1;Kullanıcı adı veya şifre hatalı. Kalan deneme: " + DeviceInfo.byRetryLoginTime;
                         }
                         else
                         {
@@ -67,8 +66,7 @@ namespace ObreTia
                         //login failed due to lock
                         if (1 == DeviceInfo.bySupportLock)
                         {
-                            string str0 = "Kullanıcı hesabı kilitli, Bekleme süresi: " + DeviceInfo.dwSurplusLockTime;
-                            return "1;" + str0;
+                            return "1;Kullanıcı hesabı kilitli, Bekleme süresi: " + DeviceInfo.dwSurplusLockTime;
                         }
                         return "1;Kullanıcı hesabı kilitli.";
                     }

@@ -264,13 +264,11 @@ namespace ObreTia
                 if (userId < 0)
                 {
                     uint iLastErr = CHCNetSDK.NET_DVR_GetLastError();
-                    string strErr;
                     if (iLastErr == 1)
                     {
                         if (1 == m_strDevInfo.bySupportLock)
                         {
-                            strErr = string.Format("Kullanıcı adı veya şifre hatalı. Kalan deneme: {0}", m_strDevInfo.byRetryLoginTime);
-                            return "1;" + strErr;
+                            return "1;" + string.Format("Kullanıcı adı veya şifre hatalı. Kalan deneme: {0}", m_strDevInfo.byRetryLoginTime);
                         }
                         else
                         {
@@ -281,8 +279,7 @@ namespace ObreTia
                     {
                         if (1 == m_strDevInfo.bySupportLock)
                         {
-                            strErr = string.Format("Kullanıcı hesabı kilitli, Bekleme süresi: {0}", m_strDevInfo.dwSurplusLockTime);
-                            return "1;" + strErr;
+                            return "1;" + string.Format("Kullanıcı hesabı kilitli, Bekleme süresi: {0}", m_strDevInfo.dwSurplusLockTime);
                         }
                         return "1;Kullanıcı hesabı kilitli.";
                     }
@@ -453,13 +450,11 @@ namespace ObreTia
                 if (userId < 0)
                 {
                     uint iLastErr = CHCNetSDK.NET_DVR_GetLastError();
-                    string strErr;
                     if (iLastErr == 1)
                     {
                         if (1 == m_strDevInfo.bySupportLock)
                         {
-                            strErr = string.Format("Kullanıcı adı veya şifre hatalı. Kalan deneme: {0}", m_strDevInfo.byRetryLoginTime);
-                            return "1;" + strErr;
+                            return "1;" + string.Format("Kullanıcı adı veya şifre hatalı. Kalan deneme: {0}", m_strDevInfo.byRetryLoginTime);
                         }
                         else
                         {
@@ -470,8 +465,7 @@ namespace ObreTia
                     {
                         if (1 == m_strDevInfo.bySupportLock)
                         {
-                            strErr = string.Format("Kullanıcı hesabı kilitli, Bekleme süresi: {0}", m_strDevInfo.dwSurplusLockTime);
-                            return "1;" + strErr;
+                            return "1;" + string.Format("Kullanıcı hesabı kilitli, Bekleme süresi: {0}", m_strDevInfo.dwSurplusLockTime);
                         }
                         return "1;Kullanıcı hesabı kilitli.";
                     }
@@ -605,13 +599,11 @@ namespace ObreTia
                 if (userId < 0)
                 {
                     uint iLastErr = CHCNetSDK.NET_DVR_GetLastError();
-                    string strErr;
                     if (iLastErr == 1)
                     {
                         if (1 == m_strDevInfo.bySupportLock)
                         {
-                            strErr = string.Format("Kullanıcı adı veya şifre hatalı. Kalan deneme: {0}", m_strDevInfo.byRetryLoginTime);
-                            return "1;" + strErr;
+                            return "1;" + string.Format("Kullanıcı adı veya şifre hatalı. Kalan deneme: {0}", m_strDevInfo.byRetryLoginTime);
                         }
                         else
                         {
@@ -622,8 +614,7 @@ namespace ObreTia
                     {
                         if (1 == m_strDevInfo.bySupportLock)
                         {
-                            strErr = string.Format("Kullanıcı hesabı kilitli, Bekleme süresi: {0}", m_strDevInfo.dwSurplusLockTime);
-                            return "1;" + strErr;
+                            return "1;" + string.Format("Kullanıcı hesabı kilitli, Bekleme süresi: {0}", m_strDevInfo.dwSurplusLockTime);
                         }
                         return "1;Kullanıcı hesabı kilitli.";
                     }
